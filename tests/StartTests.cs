@@ -1,0 +1,19 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine.UIElements;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void SceneStartsWithoutErrorsAndBindsEveryElement()
+    {
+        using var game = new Game();
+        game.Run(1f);
+
+        Assert.Empty(game.errors);
+        var elements = typeof(InitUIToolkit).GetFields().Where(f => typeof(VisualElement).IsAssignableFrom(f.FieldType));
+        Assert.All(elements, f => Assert.True(f.GetValue(InitUIToolkit.Instance) != null, f.Name + " not found"));
+        Assert.Contains("Button#karaoke-openfile-btn", game.Do("show"));
+    }
+}
