@@ -3,8 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -51,6 +53,10 @@ public sealed class Game : IDisposable
         }
         Assert.True(condition(), "timed out");
     }
+
+    // The texts of a list's rows, as shown
+    public static List<string> Rows(string list)
+        => InitUIToolkit.Instance.root.Q<ListView>(list).Q<ScrollView>().Children().Select(row => row.Q<Label>().text).ToList();
 
     public void Dispose()
     {
