@@ -196,6 +196,7 @@ public static class Commands
     {
         if (!g.activeSelf) return;
         text.Append(' ', depth * 2).Append(g.name);
+        if (g.transform.position.x != 0 || g.transform.position.y != 0) text.Append($" at {g.transform.position}");
         foreach (Component c in g.components)
         {
             text.Append(c switch

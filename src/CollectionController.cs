@@ -15,7 +15,7 @@ public class CollectionController : MonoBehaviour
     private Playlist favourites = new Playlist("Favourites") { list = new List<(string name, string path)>() };
     private List<(string name, string path)> shownTracks = new List<(string name, string path)>();
 
-    float lastClickTime;
+    float lastClickTime = float.NegativeInfinity;
     const float doubleClickThreshold = 0.35f;
 
     void Awake()
@@ -104,7 +104,7 @@ public class CollectionController : MonoBehaviour
             {
                 var track = shownTracks[(int)item.userData];
                 AddToPlaylist(track.name, track.path);
-                lastClickTime = 0f;
+                lastClickTime = float.NegativeInfinity;
             }
             else
             {

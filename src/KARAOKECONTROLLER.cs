@@ -44,6 +44,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
     private string currentPath;
     private uint lengthMs;
     private bool isPaused = false;
+    private float nextTrackTime = 0f;
 
     private float tempo = 1f;
     private int tone = 0;
@@ -126,7 +127,15 @@ public class KARAOKECONTROLLER : MonoBehaviour
 
     void Update()
     {
-        if (!isPlaying) return;
+        if (!isPlaying)
+        {
+            // Между песнями плейлиста - сколько осталось до следующей
+            if (ApplicationData.playPlaylist && Time.time < nextTrackTime)
+            {
+                timeRemaning = FormatTime((uint)((nextTrackTime - Time.time) * 1000));
+            }
+            return;
+        }
 
         _allAudioObjects[0].channel.isPlaying(out bool channelPlaying);
         if (!channelPlaying)
@@ -136,6 +145,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
             StopBtn(false, !playlist);
             if (playlist)
             {
+                nextTrackTime = Time.time + ApplicationData.playlistDelay / 1000f;
                 ApplicationData.playlistController.NextTrack(false);
             }
             return;
