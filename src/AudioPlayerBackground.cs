@@ -107,6 +107,7 @@ public class AudioPlayerBackground : MonoBehaviour
         {
             isPlaying = true;
             SetVolume(_targetVolume);
+            SetMute(InitUIToolkit.Instance.audiophoneMuteBtn.ClassListContains("active"));
         }
     }
 
