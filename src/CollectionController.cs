@@ -42,7 +42,6 @@ public class CollectionController : MonoBehaviour
         favourites.list = await PlaylistStatic.GetTracksAsync("Favourites");
 
         InitUIToolkit.Instance.UpdateViewFromExternalCollections();
-        LoadLocalCollection();
     }
 
     public void LoadLocalCollection()

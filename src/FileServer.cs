@@ -51,9 +51,9 @@ public class FileServer : MonoBehaviour
             htmlContent = htmlAsset.text;
 
             // Start server
+            isRunning = true;
             StartServer();
 
-            isRunning = true;
             Debug.Log($"Server initialized on port {port}");
         }
         catch (Exception ex)
@@ -362,6 +362,11 @@ public class FileServer : MonoBehaviour
             {
                 string json = reader.ReadToEnd();
                 var command = JsonUtility.FromJson<PlayerControlCommand>(json);
+                if (!new[] { "play", "pause", "stop", "next", "restart" }.Contains(command.action.ToLower()))
+                {
+                    SendErrorResponse(response, "Unknown command: " + command.action);
+                    return;
+                }
 
                 lock (actionQueueLock)
                 {
@@ -1040,7 +1045,7 @@ public class FileServer : MonoBehaviour
             mainThreadActions.Enqueue(() =>
             {
                 // Устанавливаем громкость для соответствующего канала
-                if (ApplicationData.KARAOKECONTROLLER._allAudioObjects[channel-1]!=null)
+                if (ApplicationData.KARAOKECONTROLLER._allAudioObjects.Count >= channel)
                 {
                     ApplicationData.KARAOKECONTROLLER._allAudioObjects[channel-1].volume = value/100f;
                 }

@@ -518,6 +518,7 @@ public class InitUIToolkit : MonoBehaviour
         }
 
         buttonsCollections.Add(btn3);
+        ApplicationData.collectionController.InitializeListViewCollection();
     }
 
     public GameObject ShowContextMenuButtonTab(Vector2 position, Button button, Label label, string tableName) {

@@ -6,7 +6,7 @@ using Xunit;
 
 public class BackgroundTests
 {
-    static string Folder(Game game, string name, string extension)
+    public static string Folder(Game game, string name, string extension)
     {
         string folder = Path.Combine(game.data, name);
         Directory.CreateDirectory(folder);
@@ -14,7 +14,7 @@ public class BackgroundTests
         return folder;
     }
 
-    static void Choose(Game game, string button, string folder)
+    public static void Choose(Game game, string button, string folder)
     {
         game.Do("click settings-btn");
         game.Do("click " + button);

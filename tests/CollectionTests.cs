@@ -6,7 +6,7 @@ using Xunit;
 
 public class CollectionTests
 {
-    static string Folder(Game game, string name, params string[] songs)
+    public static string Folder(Game game, string name, params string[] songs)
     {
         string folder = Path.Combine(game.data, name);
         Directory.CreateDirectory(folder);
@@ -15,7 +15,7 @@ public class CollectionTests
         return folder;
     }
 
-    static void AddFolder(Game game, string folder)
+    public static void AddFolder(Game game, string folder)
     {
         game.Do("click collection-plus-btn");
         game.Do("click FolderBtn");
