@@ -18,7 +18,7 @@ public class RemoteTests
     static string Url => $"http://localhost:{new Uri(Address).Port}/";
     static string Get(string path) => http.GetStringAsync(Url + path).Result;
 
-    static string Post(Game game, string path, string json = "{}")
+    public static string Post(Game game, string path, string json = "{}")
     {
         string answer = http.PostAsync(Url + path, new StringContent(json)).Result.Content.ReadAsStringAsync().Result;
         game.Run(0.05f);

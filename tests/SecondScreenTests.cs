@@ -1,0 +1,20 @@
+using UnityEngine;
+using Xunit;
+
+public class SecondScreenTests
+{
+    [Fact]
+    public void ButtonAndRemoteShowThenHideTheSecondDisplay()
+    {
+        using var game = new Game();
+        var button = InitUIToolkit.Instance.secscreenBtn;
+        game.Do("click secscreen-btn");
+        Assert.True(Display.displays[1].active);
+        Assert.Contains("active", button.GetClasses());
+        game.Do("click secscreen-btn");
+        Assert.DoesNotContain("active", button.GetClasses());
+        RemoteTests.Post(game, "fullscreen");
+        Assert.Contains("active", button.GetClasses());
+        Assert.Empty(game.errors);
+    }
+}
