@@ -34,8 +34,15 @@ public static class Program
                 if (lines.TryTake(out string line))
                 {
                     if (line.Trim() == "quit") break;
-                    if (line.StartsWith("wait ")) waitUntil = now + double.Parse(line.Substring(5), CultureInfo.InvariantCulture);
-                    else Console.Write(Commands.Run(line) is string output && output != "" ? output.TrimEnd() + "\n" : "");
+                    try
+                    {
+                        if (line.StartsWith("wait ")) waitUntil = now + double.Parse(line.Substring(5), CultureInfo.InvariantCulture);
+                        else Console.Write(Commands.Run(line) is string output && output != "" ? output.TrimEnd() + "\n" : "");
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine($"Can't do '{line}': {e.Message}");
+                    }
                 }
                 else if (lines.IsCompleted) break;
             }
