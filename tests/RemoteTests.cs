@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 public class RemoteTests
 {
-    static readonly HttpClient http = new HttpClient();
+    static readonly HttpClient http = new HttpClient { DefaultRequestHeaders = { ConnectionClose = true } };
 
     static string Address => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(t => t.name == "UrlText").text;
     static string Url => $"http://localhost:{new Uri(Address).Port}/";
@@ -21,6 +21,7 @@ public class RemoteTests
     public static string Post(Game game, string path, string json = "{}")
     {
         string answer = http.PostAsync(Url + path, new StringContent(json)).Result.Content.ReadAsStringAsync().Result;
+        System.Threading.Thread.Sleep(20); // some answers go out before their action is queued
         game.Run(0.05f);
         return answer;
     }
