@@ -121,7 +121,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine coroutine) => coroutines.Remove(coroutine);
         public void StopAllCoroutines() => coroutines.Clear();
     }
 
@@ -133,8 +132,6 @@ namespace UnityEngine
 
         public Vector3 position { get => m_Position; set => m_Position = value; }
         public Transform parent { get => parentTransform; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent)
         {

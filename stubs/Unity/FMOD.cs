@@ -9,10 +9,10 @@ using System.Text;
 
 namespace FMOD
 {
-    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE, ERR_INVALID_PARAM }
+    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE }
 
     [Flags]
-    public enum MODE : uint { DEFAULT = 0, LOOP_OFF = 1, CREATESTREAM = 0x80, OPENMEMORY = 0x800, NONBLOCKING = 0x10000 }
+    public enum MODE : uint { DEFAULT = 0, CREATESTREAM = 0x80, OPENMEMORY = 0x800, NONBLOCKING = 0x10000 }
 
     public enum OPENSTATE { READY, LOADING, ERROR }
     public enum TIMEUNIT : uint { MS = 1, PCM = 2 }
@@ -95,7 +95,6 @@ namespace FMOD
         public RESULT isPlaying(out bool isplaying) { isplaying = valid; return RESULT.OK; }
         public RESULT stop() => Do(c => c.stopped = true);
         public RESULT setPaused(bool paused) => Do(c => c.paused = paused);
-        public RESULT getPaused(out bool paused) { paused = valid && data.paused; return Do(c => { }); }
         public RESULT setMute(bool mute) => Do(c => c.mute = mute);
         public RESULT getMute(out bool mute) { mute = valid && data.mute; return Do(c => { }); }
         public RESULT setVolume(float volume) => Do(c => c.volume = volume);
@@ -110,10 +109,8 @@ namespace FMOD
     public struct DSP
     {
         internal DspData data;
-        public bool hasHandle() => data != null;
         public RESULT setParameterFloat(int index, float value) { data.parameters[index] = value; return RESULT.OK; }
         public RESULT getParameterFloat(int index, out float value) { value = data.parameters[index]; return RESULT.OK; }
-        public RESULT release() => RESULT.OK;
     }
 
     public struct System

@@ -28,7 +28,6 @@ namespace UnityEngine.Events
 
         internal void AddPersistent(Object target, string methodName) => m_PersistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
         protected void AddCall(Delegate call) => calls.Add(call);
-        protected void RemoveCall(Delegate call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
 
         protected void InvokeAll(params object[] args)
@@ -46,7 +45,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => AddCall(call);
-        public void RemoveListener(UnityAction call) => RemoveCall(call);
         public void Invoke() => InvokeAll();
     }
 
@@ -54,7 +52,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0> call) => RemoveCall(call);
         public void Invoke(T0 arg0) => InvokeAll(arg0);
     }
 }

@@ -19,10 +19,7 @@ namespace UnityEngine.UIElements
         public void StopPropagation() => stopped = true;
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
@@ -149,7 +146,6 @@ namespace UnityEngine.UIElements
         }
 
         public IEnumerable<VisualElement> Children() => children.ToList();
-        public int childCount => children.Count;
         public IEnumerable<string> GetClasses() => classes;
         public void AddToClassList(string className) { if (!classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
@@ -260,10 +256,7 @@ namespace UnityEngine.UIElements
 
     public class ProgressBar : VisualElement
     {
-        public float lowValue;
-        public float highValue = 100f;
         public float value;
-        public string title;
     }
 
     public class ScrollView : VisualElement
