@@ -51,9 +51,9 @@ public static class Commands
         return root.Q<VisualElement>(name) ?? root.Query<Button>().FirstOrDefault(b => b.text == name);
     }
 
-    // A UGUI object by name: shown on screen, or any (a hidden field can still be typed into)
-    static GameObject Object(string name, bool hiddenToo)
-        => Engine.objects.FirstOrDefault(g => g.name == name && (hiddenToo || Shown(g)));
+    // A UGUI object shown on screen, by name
+    static GameObject Object(string name)
+        => Engine.objects.FirstOrDefault(g => g.name == name && Shown(g));
 
     static bool Shown(GameObject gameObject)
     {
@@ -65,7 +65,7 @@ public static class Commands
     static string Click(string rest, int times, int button)
     {
         string name = rest, argument = null;
-        if (Element(rest) == null && Object(rest, false) == null && rest.Contains(' '))
+        if (Element(rest) == null && Object(rest) == null && rest.Contains(' '))
         {
             name = rest.Substring(0, rest.LastIndexOf(' '));
             argument = rest.Substring(name.Length + 1);
@@ -90,7 +90,7 @@ public static class Commands
             }
             return "";
         }
-        GameObject gameObject = Object(name, false);
+        GameObject gameObject = Object(name);
         for (int i = 0; i < times; i++)
         {
             if (gameObject?.GetComponent<Toggle>() is Toggle toggle && toggle.enabled) toggle.isOn = !toggle.isOn;
@@ -109,7 +109,7 @@ public static class Commands
             case TextField field: field.value = value; return "";
             case Slider slider: slider.value = Number(value); return "";
         }
-        GameObject gameObject = Object(name, true);
+        GameObject gameObject = Object(name);
         if (gameObject?.GetComponent<TMP_InputField>() is TMP_InputField input)
         {
             input.text = value;
@@ -137,7 +137,7 @@ public static class Commands
             (VisualElement.mouseCapture ?? element).SendEvent(new MouseUpEvent { mousePosition = start + delta, localMousePosition = start + delta });
             return "";
         }
-        EventTrigger trigger = Object(args[0], false)?.GetComponent<EventTrigger>();
+        EventTrigger trigger = Object(args[0])?.GetComponent<EventTrigger>();
         if (trigger == null) return "Nothing to drag: " + args[0];
         Vector2 from = trigger.transform.position;
         foreach (var (type, position) in new[] { (EventTriggerType.BeginDrag, from), (EventTriggerType.Drag, from + delta), (EventTriggerType.EndDrag, from + delta) })

@@ -100,6 +100,8 @@ public static class Scene
         Text("NameTitle", root.transform, "Название:");
         Button folderBtn = TextButton("FolderBtn", root.transform, "Обзор");
         UnityEventTools.AddVoidPersistentListener(folderBtn.onClick, form.OpenFolder);
+        UnityEventTools.AddVoidPersistentListener(TextButton("HTTP", root.transform, "HTTP").onClick, form.SetupForHTTP);
+        UnityEventTools.AddVoidPersistentListener(TextButton("SFTP", root.transform, "SFTP").onClick, form.SetupForFTP);
         UnityEventTools.AddVoidPersistentListener(TextButton("AddBtn", root.transform, "Добавить").onClick, form.SendRequest);
         UnityEventTools.AddVoidPersistentListener(TextButton("FormCloseBtn", root.transform, "Закрыть").onClick, form.Destroy);
         Set(form, ("urlTMProTextTittle", Text("UrlTitle", root.transform, "URL:")), ("urlTmpro", Input("UrlInput", root.transform)),

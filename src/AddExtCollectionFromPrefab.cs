@@ -150,6 +150,10 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
     public void SetupForFTP()
     {
         folderBtn.gameObject.SetActive(false);
+        loginTmpro.gameObject.SetActive(true);
+        passwordTmpro.gameObject.SetActive(true);
+        loginTMProTextTittle.gameObject.SetActive(true);
+        passwordTMProTextTittle.gameObject.SetActive(true);
         sftpToggle.isOn = true;
         sftpToggle.enabled = false;
         urlTMProTextTittle.text = "URL:port:";

@@ -86,6 +86,7 @@ public class BackgroundTests
             Assert.Equal("", title.text);
 
             Choose(game, "AudioFolderBtn", Folder(game, "Music", ".wav"));
+            game.Do("click settings-btn");
             game.Do("set PlaylistDelayInput 2500");
             game.Do("set ScrollSensInput 40");
             game.Do("set NextTrackTitleToggle off");

@@ -13,7 +13,9 @@ public class PlaylistTests
         var game = new Game();
         string folder = Path.Combine(game.data, "Songs");
         foreach (string song in songs) Kfn.Write(folder, song, tracks: 1, seconds: 2);
+        game.Do("click settings-btn");
         game.Do("set PlaylistDelayInput 500");
+        game.Do("click SettingsCloseBtn");
         game.Do("click collection-plus-btn");
         game.Do("click FolderBtn");
         game.Do(folder);

@@ -9,7 +9,7 @@ using Xunit;
 
 public class ServerCollectionTests
 {
-    // A small web server with basic authentication (user, secret): the JSON index of the folder's songs and the songs
+    // A small web server: the JSON index of the folder's songs and the songs
     static string Serve(string folder)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
@@ -25,12 +25,11 @@ public class ServerCollectionTests
             {
                 HttpListenerContext context = listener.GetContext();
                 string file = Path.Combine(folder, context.Request.Url.AbsolutePath.TrimStart('/'));
-                byte[] body = context.Request.Headers["Authorization"] != "Basic dXNlcjpzZWNyZXQ=" ? null
-                    : context.Request.Url.AbsolutePath == "/index.json"
-                        ? System.Text.Encoding.UTF8.GetBytes("{\"Name\":\"Web\",\"isOutDate\":false,\"tracks\":["
-                            + string.Join(",", Directory.GetFiles(folder).Select(f => $"{{\"name\":\"{Path.GetFileNameWithoutExtension(f)}\",\"path\":\"{Path.GetFileName(f)}\"}}")) + "]}")
-                        : File.ReadAllBytes(file);
-                context.Response.StatusCode = body == null ? 401 : 200;
+                byte[] body = context.Request.Url.AbsolutePath == "/index.json"
+                    ? System.Text.Encoding.UTF8.GetBytes("{\"Name\":\"Web\",\"isOutDate\":false,\"tracks\":["
+                        + string.Join(",", Directory.GetFiles(folder).Select(f => $"{{\"name\":\"{Path.GetFileNameWithoutExtension(f)}\",\"path\":\"{Path.GetFileName(f)}\"}}")) + "]}")
+                    : File.Exists(file) ? File.ReadAllBytes(file) : null;
+                context.Response.StatusCode = body == null ? 404 : 200;
                 context.Response.OutputStream.Write(body ?? Array.Empty<byte>());
                 context.Response.Close();
             }
@@ -38,30 +37,35 @@ public class ServerCollectionTests
         return url + "index.json";
     }
 
-    static void Add(Game game, string url, string name, string login, string password, bool sftp = false)
+    // The form as the user fills it: the HTTP or SFTP button, then the fields it shows
+    static void Add(Game game, string button, string url, string name, string login = null, string password = null)
     {
         game.Do("click collection-plus-btn");
+        game.Do("click " + button);
         game.Do("set UrlInput " + url);
         game.Do("set NameInput " + name);
-        game.Do("set LoginInput " + login);
-        game.Do("set PasswordInput " + password);
-        game.Do("set SftpToggle " + (sftp ? "on" : "off"));
+        if (login != null)
+        {
+            Assert.Equal("", game.Do("set LoginInput " + login));
+            Assert.Equal("", game.Do("set PasswordInput " + password));
+        }
+        ApplicationData.StringInfo.text = ""; // the SFTP request shows no message of its own before its answer
         game.Do("click AddBtn");
         game.RunUntil(() => ApplicationData.StringInfo.text.StartsWith("Не удалось") || ApplicationData.StringInfo.text.StartsWith("Загрузка"));
     }
 
     [Fact]
-    public void HttpCollectionIsDownloadedUpdatedAndRefusedWithAWrongPassword()
+    public void HttpCollectionIsDownloadedUpdatedAndRefusedForAMissingIndex()
     {
         using var game = new Game();
         string songs = Path.Combine(game.data, "server");
         Kfn.Write(songs, "A", tracks: 1, seconds: 1);
         string url = Serve(songs);
 
-        Add(game, url, "Web", "user", "wrong");
+        Add(game, "HTTP", url.Replace("index", "missing"), "Web");
         Assert.Equal("Не удалось добавить коллекцию", ApplicationData.StringInfo.text);
         game.Do("click FormCloseBtn");
-        Add(game, url, "Web", "user", "secret");
+        Add(game, "HTTP", url, "Web");
         Assert.Equal("Загрузка коллекции завершена!", ApplicationData.StringInfo.text);
         game.Do("click Web");
         Assert.Equal(new[] { "A" }, Game.Rows("collection-list"));
@@ -90,7 +94,10 @@ public class ServerCollectionTests
         foreach (string name in new[] { "A", "B" })
             using (FileStream song = File.OpenRead(Kfn.Write(game.data, name, tracks: 1, seconds: 1)))
                 sftp.UploadFile(song, folder + "/" + name + ".kfn");
-        Add(game, server[0] + folder, "Remote", server[1], server[2], sftp: true);
+        Add(game, "SFTP", server[0] + folder, "Remote", server[1], "wrong");
+        Assert.Equal("Не удалось добавить коллекцию", ApplicationData.StringInfo.text);
+        game.Do("click FormCloseBtn");
+        Add(game, "SFTP", server[0] + folder, "Remote", server[1], server[2]);
         Assert.Equal("Загрузка коллекции завершена!", ApplicationData.StringInfo.text);
         game.Do("click Remote");
         Assert.Equal(new[] { "A", "B" }, Game.Rows("collection-list"));
