@@ -54,7 +54,7 @@ public class FileServer : MonoBehaviour
             isRunning = true;
             StartServer();
 
-            Debug.Log($"Server initialized on port {port}");
+            Debug.Log($"Server initialized on {textUtl.text}");
         }
         catch (Exception ex)
         {
@@ -170,7 +170,7 @@ public class FileServer : MonoBehaviour
                 }
                 else if (request.Url.AbsolutePath == "/getSettings")
                 {
-                    
+                    ProcessGetSettings(response);
                 }
                 else if (request.Url.AbsolutePath == "/getCurrentTrack")
                 {
@@ -201,7 +201,7 @@ public class FileServer : MonoBehaviour
                 }
                 else if (request.Url.AbsolutePath == "/updateSettings")
                 {
-                    
+                    ProcessUpdateSettings(request, response);
                 }
                 else if (request.Url.AbsolutePath == "/controlPlayer")
                 {
@@ -1125,6 +1125,51 @@ public class FileServer : MonoBehaviour
         status.ch2Volume = (int)(ch2Vol * 100);
         status.ch3Volume = (int)(ch3Vol * 100);
         SendJsonResponse(response, status);
+    }
+
+    [Serializable]
+    public class SettingsData
+    {
+        public int playlistDelay;
+        public bool showNextTrackTittle;
+        public float scrollSens;
+        public bool audioPhoneCoffeeBreake;
+        public bool videoPhoneAudio;
+    }
+
+    private void ProcessGetSettings(HttpListenerResponse response)
+    {
+        SendJsonResponse(response, new SettingsData
+        {
+            playlistDelay = ApplicationData.playlistDelay,
+            showNextTrackTittle = ApplicationData.showNextTrackTittle,
+            scrollSens = ApplicationData.scrollSens,
+            audioPhoneCoffeeBreake = ApplicationData.audioPhoneCoffeeBreakeToggle,
+            videoPhoneAudio = ApplicationData.videoPhoneAudioToggle
+        });
+    }
+
+    private void ProcessUpdateSettings(HttpListenerRequest request, HttpListenerResponse response)
+    {
+        try
+        {
+            var data = ReadPostData<SettingsData>(request);
+
+            lock (actionQueueLock)
+            {
+                mainThreadActions.Enqueue(() =>
+                {
+                    ApplicationData.viewPrefController.ApplySettings(data);
+                });
+            }
+
+            SendJsonResponse(response, new SimpleResponse { success = true });
+        }
+        catch (Exception ex)
+        {
+            Debug.LogError($"Error updating settings: {ex}");
+            SendErrorResponse(response, "Failed to update settings");
+        }
     }
 
     [Serializable]

@@ -81,6 +81,18 @@ public class ViewPrefController : MonoBehaviour
         LoadVideoFolder();
     }
 
+    // Настройки с веб-пульта: как если бы их изменили в этом окне
+    public void ApplySettings(FileServer.SettingsData data)
+    {
+        playlistDelayInput.text = data.playlistDelay.ToString();
+        playlistDelayInput.onEndEdit.Invoke(playlistDelayInput.text);
+        scrollSensInput.text = data.scrollSens.ToString(CultureInfo.InvariantCulture);
+        scrollSensInput.onEndEdit.Invoke(scrollSensInput.text);
+        showNextTrackTittleToggle.isOn = data.showNextTrackTittle;
+        videoCoffeeToggleAudio.isOn = data.videoPhoneAudio;
+        audioPhoneToggleCoffee.isOn = data.audioPhoneCoffeeBreake;
+    }
+
     // Музыка между песнями: включена - звучит, пока не идёт караоке
     public void audioPhoneCoffeeBreakeToggleChoose()
     {

@@ -22,7 +22,7 @@ public class BackgroundTests
         game.Do("click SettingsCloseBtn");
     }
 
-    static FMOD.ChannelData Music => RuntimeManager.Channels.Single(c => c.sound.length == 1000);
+    internal static FMOD.ChannelData Music => RuntimeManager.Channels.Single(c => c.sound.length == 1000);
     static int Playing => InitUIToolkit.Instance.audioCollectionList.selectedIndex;
 
     [Fact]

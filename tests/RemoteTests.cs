@@ -82,6 +82,15 @@ public class RemoteTests
 
         BackgroundTests.Choose(game, "AudioFolderBtn", BackgroundTests.Folder(game, "Music", ".wav"));
         BackgroundTests.Choose(game, "VideoFolderBtn", BackgroundTests.Folder(game, "Video", ".mp4"));
+        Assert.Equal("{\"playlistDelay\":5000,\"showNextTrackTittle\":true,\"scrollSens\":18,\"audioPhoneCoffeeBreake\":true,\"videoPhoneAudio\":true}", Get("getSettings"));
+        Assert.Contains("\"success\":false", Post(game, "updateSettings", "not json"));
+        string settings = "{\"playlistDelay\":2500,\"showNextTrackTittle\":false,\"scrollSens\":30,\"audioPhoneCoffeeBreake\":false,\"videoPhoneAudio\":true}";
+        Post(game, "updateSettings", settings);
+        Assert.Equal(settings, Get("getSettings"));
+        Assert.Equal("2500", Object.FindObjectsByType<TMP_InputField>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(f => f.name == "PlaylistDelayInput").text);
+        Assert.False(ApplicationData.viewPrefController.audioPhoneToggleCoffee.isOn);
+        Assert.True(BackgroundTests.Music.mute);
+        Assert.Equal(2500, PlayerPrefs.GetInt("PlaylistDelay", 0));
         ApplicationData.KARAOKECONTROLLER.StartKFN(Kfn.Write(game.data, "Song", tracks: 2));
         Post(game, "audioBgControl", "{\"action\":\"next\"}");
         Post(game, "audioBgControl", "{\"action\":\"mode\",\"value\":\"0\"}");
@@ -97,7 +106,7 @@ public class RemoteTests
 
         Assert.Equal(1, InitUIToolkit.Instance.audioCollectionList.selectedIndex);
         Assert.Equal("b", InitUIToolkit.Instance.videoTittleLabel.text);
-        Assert.Equal("{\"audioBgMode\":0,\"audioBgVolume\":40,\"audioBgMute\":true,\"videoBgMode\":1,\"videoBgMute\":true,\"ch1Volume\":0,\"ch2Volume\":0,\"ch3Volume\":0,\"masterVolume\":50,\"playlistEnabled\":true}", Get("getMediaStatus"));
+        Assert.Equal("{\"audioBgMode\":0,\"audioBgVolume\":40,\"audioBgMute\":false,\"videoBgMode\":1,\"videoBgMute\":true,\"ch1Volume\":0,\"ch2Volume\":0,\"ch3Volume\":0,\"masterVolume\":50,\"playlistEnabled\":true}", Get("getMediaStatus"));
         Assert.Equal(0.3f, InitUIToolkit.Instance.track2VolumeSlider.value);
 
         Post(game, "audioBgControl", "{\"action\":\"stop\"}");
