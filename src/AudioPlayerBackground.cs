@@ -233,7 +233,8 @@ public class AudioPlayerBackground : MonoBehaviour
 
     public void PlayPauseAudioSource()
     {
-        if (IsPlaying())
+        currentChannel.getPaused(out bool paused);
+        if (IsPlaying() && !paused)
         {
             Pause();
         }

@@ -21,7 +21,7 @@ public class FMODAutoBufferTuner : MonoBehaviour
 
         foreach (var bufferSize in bufferSizes)
         {
-            RuntimeManager.CoreSystem.setDSPBufferSize((uint)bufferSize, numBuffers);
+            if (RuntimeManager.CoreSystem.setDSPBufferSize((uint)bufferSize, numBuffers) != FMOD.RESULT.OK) break;
 
             if (verbose) Debug.Log($"[FMOD Tuner] Тестируем: {bufferSize} x {numBuffers}");
             yield return new WaitForSeconds(waitTimePerTest); // подождать FMOD обновление

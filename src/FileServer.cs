@@ -640,7 +640,7 @@ public class FileServer : MonoBehaviour
         }
     }
 
-    private List<(string name, string path)> SearchFiles(string query)
+    private List<(string name, string path)> SearchFiles(string query, int maxResults = 100)
     {
         if (string.IsNullOrWhiteSpace(query))
         {
@@ -671,7 +671,7 @@ public class FileServer : MonoBehaviour
             {
                 results.Add(track);
 
-                if (results.Count >= 100)
+                if (results.Count >= maxResults)
                     break;
             }
         }
@@ -681,7 +681,7 @@ public class FileServer : MonoBehaviour
 
     private List<(string name, string path)> SearchFiles(string query, int offset, int limit)
     {
-        return SearchFiles(query).Skip(offset).Take(limit).ToList();
+        return SearchFiles(query, offset + limit).Skip(offset).Take(limit).ToList();
     }
 
     public static string RemoveDiacritics(string text)

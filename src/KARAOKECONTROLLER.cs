@@ -191,6 +191,8 @@ public class KARAOKECONTROLLER : MonoBehaviour
 
         foreach (AudioObject audioObject in _allAudioObjects)
         {
+            audioObject.channel.removeDSP(audioObject.pitchShift);
+            audioObject.pitchShift.release();
             audioObject.channel.stop();
             audioObject.sound.release();
         }

@@ -20,7 +20,7 @@ public class SeconddScreen : MonoBehaviour
         else
         {
             // Второй дисплей включается один раз, дальше окно только показывается
-            if (!Display.displays[1].active)
+            if (Display.displays.Length > 1 && !Display.displays[1].active)
             {
                 Display.displays[1].Activate();
             }

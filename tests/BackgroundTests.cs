@@ -42,6 +42,10 @@ public class BackgroundTests
         Assert.Equal("loop", InitUIToolkit.Instance.audiophoneLoopBtn.style.backgroundImage.texture.name);
         game.Do("double-click audioCollectionList 0");
         Assert.Equal(0, Playing);
+        ApplicationData.audioSourceBackground.PlayPauseAudioSource();
+        Assert.True(Music.paused);
+        ApplicationData.audioSourceBackground.PlayPauseAudioSource();
+        Assert.False(Music.paused);
 
         game.Do("click audiophone-mute-btn");
         Assert.True(Music.mute);

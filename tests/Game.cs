@@ -15,6 +15,7 @@ public sealed class Game : IDisposable
 {
     public readonly string data;
     public readonly List<string> errors = new List<string>();
+    public readonly List<string> warnings = new List<string>();
 
     public Game(string dataFolder = null)
     {
@@ -28,6 +29,7 @@ public sealed class Game : IDisposable
     void OnLog(string text, string stackTrace, LogType type)
     {
         if (type == LogType.Error || type == LogType.Exception) errors.Add(text);
+        if (type == LogType.Warning) warnings.Add(text);
     }
 
     public void Run(float seconds)

@@ -46,6 +46,7 @@ public class KaraokeTests
         Assert.Equal("0:00", Text("totalTime"));
         game.Do("click karaoke-replay-btn");
         Assert.True(karaoke.isPlaying);
+        Assert.Equal(2, FMODUnity.RuntimeManager.CoreSystem.data.dsps.Count);
         Assert.Equal("0:10", Text("totalTime"));
     }
 

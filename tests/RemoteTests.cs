@@ -41,6 +41,11 @@ public class RemoteTests
         Assert.Equal("{\"results\":[{\"name\":\"Beta\",\"path\":\"" + Path.Combine(folder, "Beta.kfn") + "\"}]}", Get("search?q=A&offset=1&limit=1"));
         Post(game, "setCollection", "{\"name\":\"Favourites\"}");
         Assert.Equal("{\"results\":[]}", Get("search?q="));
+        string many = Directory.CreateDirectory(Path.Combine(game.data, "Many")).FullName;
+        for (int i = 0; i < 101; i++) File.WriteAllBytes(Path.Combine(many, $"Song{i}.kfn"), new byte[0]);
+        CollectionTests.AddFolder(game, many);
+        Post(game, "setCollection", "{\"name\":\"Many\"}");
+        Assert.Contains("Song", Get("search?q=song&offset=100&limit=20"));
         Post(game, "setCollection", "{\"name\":\"Songs\"}");
         Assert.Contains("Gamma", Get("search?q=gam"));
 

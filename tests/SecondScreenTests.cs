@@ -8,6 +8,12 @@ public class SecondScreenTests
     {
         using var game = new Game();
         var button = InitUIToolkit.Instance.secscreenBtn;
+        Display[] displays = Display.displays;
+        Display.displays = new[] { displays[0] };
+        game.Do("click secscreen-btn");
+        Assert.Contains("active", button.GetClasses());
+        game.Do("click secscreen-btn");
+        Display.displays = displays;
         game.Do("click secscreen-btn");
         Assert.True(Display.displays[1].active);
         Assert.Contains("active", button.GetClasses());

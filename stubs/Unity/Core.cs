@@ -211,7 +211,7 @@ namespace UnityEngine
 
     public class Display
     {
-        public static Display[] displays { get; } = { new Display { active = true }, new Display() };
+        public static Display[] displays { get; internal set; } = { new Display { active = true }, new Display() };
         public bool active { get; private set; }
         public void Activate() => active = true;
     }

@@ -9,7 +9,7 @@ using System.Text;
 
 namespace FMOD
 {
-    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE }
+    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE, ERR_INITIALIZED, ERR_DSP_INUSE }
 
     [Flags]
     public enum MODE : uint { DEFAULT = 0, CREATESTREAM = 0x80, OPENMEMORY = 0x800, NONBLOCKING = 0x10000 }
@@ -44,6 +44,7 @@ namespace FMOD
     internal class DspData
     {
         public DSP_TYPE type;
+        public SystemData system;
         public readonly float[] parameters = { 1f, 1024f, 4f, 0f };
     }
 
@@ -54,6 +55,7 @@ namespace FMOD
         public uint bufferLength = 1024;
         public int numBuffers = 4;
         public readonly List<ChannelData> channels = new List<ChannelData>();
+        public readonly List<DspData> dsps = new List<DspData>();
     }
 
     public struct Sound
@@ -95,6 +97,7 @@ namespace FMOD
         public RESULT isPlaying(out bool isplaying) { isplaying = valid; return RESULT.OK; }
         public RESULT stop() => Do(c => c.stopped = true);
         public RESULT setPaused(bool paused) => Do(c => c.paused = paused);
+        public RESULT getPaused(out bool paused) { paused = valid && data.paused; return Do(c => { }); }
         public RESULT setMute(bool mute) => Do(c => c.mute = mute);
         public RESULT getMute(out bool mute) { mute = valid && data.mute; return Do(c => { }); }
         public RESULT setVolume(float volume) => Do(c => c.volume = volume);
@@ -104,6 +107,7 @@ namespace FMOD
         public RESULT setPosition(uint position, TIMEUNIT postype) => Do(c => c.position = Math.Min(position, c.sound.length));
         public RESULT getPosition(out uint position, TIMEUNIT postype) { position = valid ? (uint)data.position : 0; return Do(c => { }); }
         public RESULT addDSP(int index, DSP dsp) => Do(c => c.dsps.Add(dsp.data));
+        public RESULT removeDSP(DSP dsp) => Do(c => c.dsps.Remove(dsp.data));
     }
 
     public struct DSP
@@ -111,6 +115,15 @@ namespace FMOD
         internal DspData data;
         public RESULT setParameterFloat(int index, float value) { data.parameters[index] = value; return RESULT.OK; }
         public RESULT getParameterFloat(int index, out float value) { value = data.parameters[index]; return RESULT.OK; }
+
+        // Как в FMOD: DSP, не снятый с канала, не освобождается
+        public RESULT release()
+        {
+            DspData dsp = data;
+            if (dsp.system.channels.Any(c => c.dsps.Contains(dsp))) return RESULT.ERR_DSP_INUSE;
+            dsp.system.dsps.Remove(dsp);
+            return RESULT.OK;
+        }
     }
 
     public struct System
@@ -177,7 +190,8 @@ namespace FMOD
 
         public RESULT createDSPByType(DSP_TYPE type, out DSP dsp)
         {
-            dsp = new DSP { data = new DspData { type = type } };
+            dsp = new DSP { data = new DspData { type = type, system = data } };
+            data.dsps.Add(dsp.data);
             return RESULT.OK;
         }
 
@@ -196,7 +210,7 @@ namespace FMOD
         public RESULT getDriver(out int driver) { driver = data.driver; return RESULT.OK; }
         public RESULT setDriver(int driver) { data.driver = driver; return RESULT.OK; }
         public RESULT update() => RESULT.OK;
-        public RESULT setDSPBufferSize(uint bufferlength, int numbuffers) { data.bufferLength = bufferlength; data.numBuffers = numbuffers; return RESULT.OK; }
+        public RESULT setDSPBufferSize(uint bufferlength, int numbuffers) => RESULT.ERR_INITIALIZED; // система RuntimeManager уже инициализирована
         public RESULT getDSPBufferSize(out uint bufferlength, out int numbuffers) { bufferlength = data.bufferLength; numbuffers = data.numBuffers; return RESULT.OK; }
 
         public RESULT getSoftwareFormat(out int samplerate, out SPEAKERMODE speakermode, out int numrawspeakers)
