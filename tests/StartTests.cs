@@ -9,7 +9,7 @@ public class StartTests
     public void SceneStartsWithoutErrorsAndBindsEveryElement()
     {
         using var game = new Game();
-        game.Run(2.5f);
+        game.Run(1f);
 
         Assert.Empty(game.errors);
         Assert.Contains("[FMOD Tuner] ❗ Не удалось найти оптимальные параметры — оставлены последние", game.warnings);

@@ -52,8 +52,6 @@ namespace FMOD
     {
         public static readonly string[] drivers = { "Speakers (stand-in)", "Headphones (stand-in)" };
         public int driver;
-        public uint bufferLength = 1024;
-        public int numBuffers = 4;
         public readonly List<ChannelData> channels = new List<ChannelData>();
         public readonly List<DspData> dsps = new List<DspData>();
     }
@@ -211,7 +209,7 @@ namespace FMOD
         public RESULT setDriver(int driver) { data.driver = driver; return RESULT.OK; }
         public RESULT update() => RESULT.OK;
         public RESULT setDSPBufferSize(uint bufferlength, int numbuffers) => RESULT.ERR_INITIALIZED; // система RuntimeManager уже инициализирована
-        public RESULT getDSPBufferSize(out uint bufferlength, out int numbuffers) { bufferlength = data.bufferLength; numbuffers = data.numBuffers; return RESULT.OK; }
+        public RESULT getDSPBufferSize(out uint bufferlength, out int numbuffers) { bufferlength = 1024; numbuffers = 4; return RESULT.OK; }
 
         public RESULT getSoftwareFormat(out int samplerate, out SPEAKERMODE speakermode, out int numrawspeakers)
         {
