@@ -27,13 +27,13 @@ public class PlaylistController : MonoBehaviour
             return;
         }
 
-        string temptrack = ApplicationData.collectionController._allTracksPlaylist[0].Item2;
+        string temptrack = ApplicationData.collectionController._allTracksPlaylist[0].path;
 
         ApplicationData.tittleKaraoke.text =
             System.IO.Path.GetFileNameWithoutExtension(temptrack).Replace("=","-").Replace("·"," (БЭК)");
         if (ApplicationData.collectionController._allTracksPlaylist.Count>1)
         {
-            temptrack = ApplicationData.collectionController._allTracksPlaylist[1].Item2;
+            temptrack = ApplicationData.collectionController._allTracksPlaylist[1].path;
 
             nextTrackTittle = ("Следующй трек: " +
                                System.IO.Path.GetFileNameWithoutExtension(temptrack).Replace("=", "-") +
@@ -64,7 +64,7 @@ public class PlaylistController : MonoBehaviour
             return;
         }
 
-        string track = ApplicationData.collectionController._allTracksPlaylist[0].Item2;
+        string track = ApplicationData.collectionController._allTracksPlaylist[0].path;
         
         ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
         ApplicationData.collectionController.InitializeListViewPlaylist(false);
@@ -138,14 +138,13 @@ public class PlaylistController : MonoBehaviour
 
         if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
         {
-            GameObject dialoga = Instantiate(dialogPrefab, dialogCanvas);
-            dialoga.GetComponent<Dialog>().Setup("Внимание!","Плейлист закончился!",2);
+            GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
+            dialog.GetComponent<Dialog>().Setup("Внимание!","Плейлист закончился!",2);
             StopPlaylist(false);
         }
         else
         {
-            var playlistItem = ApplicationData.collectionController._allTracksPlaylist[0];
-            string track = playlistItem.Item2;
+            string track = ApplicationData.collectionController._allTracksPlaylist[0].path;
 
             try
             {
@@ -155,8 +154,8 @@ public class PlaylistController : MonoBehaviour
             {
                 Debug.LogError($"Ошибка при запуске трека: {e.Message}\n{e.StackTrace}");
                 
-                GameObject dialogT = Instantiate(dialogPrefab, dialogCanvas);
-                dialogT.GetComponent<Dialog>().Setup(
+                GameObject dialog = Instantiate(dialogPrefab, dialogCanvas);
+                dialog.GetComponent<Dialog>().Setup(
                     "Ошибка!", 
                     $"Не удалось загрузить трек:\n{System.IO.Path.GetFileName(track)}",
                     2
@@ -189,10 +188,10 @@ public class PlaylistController : MonoBehaviour
 
         if (ApplicationData.collectionController._allTracksPlaylist.Count>0 && ApplicationData.showNextTrackTittle && ApplicationData.playPlaylist)
         {
-            string temptrack = ApplicationData.collectionController._allTracksPlaylist[0].Item2;
+            string temptrack = ApplicationData.collectionController._allTracksPlaylist[0].path;
             nextTrackNameTXT.text = ("Следующий трек: " +
                 System.IO.Path.GetFileNameWithoutExtension(temptrack).Replace("=", "-") + "; через "
-                +ApplicationData.KARAOKECONTROLLER.GetComponent<KARAOKECONTROLLER>().timeRemaning);
+                +ApplicationData.KARAOKECONTROLLER.timeRemaning);
         }
         else
         {
