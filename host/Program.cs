@@ -12,7 +12,7 @@ public static class Program
     public static void Main()
     {
         Scene.Load();
-        Console.WriteLine("Vocalize Karaoke " + ApplicationData.CurrrentVersion + ". " + Commands.Help);
+        Console.WriteLine("Vocalize Karaoke " + ApplicationData.CurrentVersion + ". " + Commands.Help);
 
         var lines = new BlockingCollection<string>();
         new Thread(() =>

@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 public static class ApplicationData
 {
-    public static readonly string CurrrentVersion = "0.27beta_FREE";
+    public static readonly string CurrentVersion = "0.27beta_FREE";
     public static bool nowInSettings = false; 
 
     public static KARAOKECONTROLLER KARAOKECONTROLLER { get; set; }

@@ -14,7 +14,7 @@ public class InitUIToolkit : MonoBehaviour
     public VisualElement buttonsCollections;
     public Button collectionCollectionBtn;
     public Button collectionPlusBtn;
-    public Button collectionFavoutiteBtn;
+    public Button collectionFavouriteBtn;
     public Label TabLabel;
 
     public ListView playlistList;
@@ -126,7 +126,7 @@ public class InitUIToolkit : MonoBehaviour
         buttonsCollections = root.Q<VisualElement>("ButtonsCollections");
         collectionCollectionBtn = root.Q<Button>("collection-collection-btn");
         collectionPlusBtn = root.Q<Button>("collection-plus-btn");
-        collectionFavoutiteBtn = root.Q<Button>("collection-favoutite-btn");
+        collectionFavouriteBtn = root.Q<Button>("collection-favoutite-btn");
         TabLabel = root.Q<Label>("TabLabel");
         playlistList = root.Q<ListView>("playlist-list");
         playlistPlaylistBtn = root.Q<Button>("playlist-playlist-btn");
@@ -216,7 +216,7 @@ public class InitUIToolkit : MonoBehaviour
             ApplicationData.KARAOKECONTROLLER.RestartKFN();
         };
 
-        karaokeOpenfileBtn.clicked += ApplicationData.KARAOKECONTROLLER.pushbtnopenFIle;
+        karaokeOpenfileBtn.clicked += ApplicationData.KARAOKECONTROLLER.PushBtnOpenFile;
 
         settingsBtn.clicked += () =>
         {
@@ -421,7 +421,7 @@ public class InitUIToolkit : MonoBehaviour
 
             TabLabel.text = "КОЛЛЕКЦИЯ";
         };
-        collectionFavoutiteBtn.clicked += () =>
+        collectionFavouriteBtn.clicked += () =>
         {
             ApplicationData.collectionController.LoadFavouriteCollection();
             searchField.value = "";
@@ -429,7 +429,7 @@ public class InitUIToolkit : MonoBehaviour
             {
                 classicbtn.RemoveFromClassList("selected");
             }
-            collectionFavoutiteBtn.AddToClassList("selected");
+            collectionFavouriteBtn.AddToClassList("selected");
 
             TabLabel.text = "ИЗБРАННОЕ";
         };
@@ -451,7 +451,7 @@ public class InitUIToolkit : MonoBehaviour
     public void UpdateViewFromExternalCollections()
     {
         Button btn1 = collectionCollectionBtn;
-        Button btn2 = collectionFavoutiteBtn;
+        Button btn2 = collectionFavouriteBtn;
         Button btn3 = collectionPlusBtn;
         buttonsCollections.Clear();
 

@@ -38,7 +38,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
 
     public List<AudioObject> _allAudioObjects = new List<AudioObject>();
     public bool isPlaying = false;
-    public string timeRemaning = "";
+    public string timeRemaining = "";
 
     private KFN currentKFN;
     private string currentPath;
@@ -62,7 +62,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
         ApplicationData.textCountdown = textCountdown;
     }
 
-    public async void pushbtnopenFIle()
+    public async void PushBtnOpenFile()
     {
         string path = await FilePickerQuAn.OpenFileDialogAsync("kfn");
         if (string.IsNullOrEmpty(path)) return;
@@ -132,7 +132,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
             // Между песнями плейлиста - сколько осталось до следующей
             if (ApplicationData.playPlaylist && Time.time < nextTrackTime)
             {
-                timeRemaning = FormatTime((uint)((nextTrackTime - Time.time) * 1000));
+                timeRemaining = FormatTime((uint)((nextTrackTime - Time.time) * 1000));
             }
             return;
         }
@@ -155,7 +155,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
         InitUIToolkit.Instance.currentTime.text = FormatTime(position);
         InitUIToolkit.Instance.totalTime.text = FormatTime(lengthMs);
         InitUIToolkit.Instance.progressBar.value = position * 100f / lengthMs;
-        timeRemaning = FormatTime(lengthMs - position);
+        timeRemaining = FormatTime(lengthMs - position);
         ShowLyrics(position / 1000f);
     }
 
@@ -203,7 +203,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
         tmp1KaraokeLine.text = "";
         tmp2KaraokeLine.text = "";
         textCountdown.text = "";
-        timeRemaning = "";
+        timeRemaining = "";
         InitUIToolkit.Instance.currentTime.text = "0:00";
         InitUIToolkit.Instance.totalTime.text = "0:00";
         InitUIToolkit.Instance.progressBar.value = 0;

@@ -191,7 +191,7 @@ public class PlaylistController : MonoBehaviour
             string temptrack = ApplicationData.collectionController._allTracksPlaylist[0].path;
             nextTrackNameTXT.text = ("Следующий трек: " +
                 System.IO.Path.GetFileNameWithoutExtension(temptrack).Replace("=", "-") + "; через "
-                +ApplicationData.KARAOKECONTROLLER.timeRemaning);
+                +ApplicationData.KARAOKECONTROLLER.timeRemaining);
         }
         else
         {
