@@ -92,18 +92,18 @@ public class InitUIToolkit : MonoBehaviour
     public VisualElement resizerBtwPreview;
     public VisualElement resizerBtwLists;
 
-    public VisualElement leftPanel;
+    public VisualElement rightPanel;
     public VisualElement preview;
-    public VisualElement collectionPanel;
+    public VisualElement playlistPanel;
 
     bool isResizingPanels = false;
     bool isResizingPreview = false;
     bool isResizingLists = false;
 
     Vector2 startMousePosition;
-    float startLeftPanelWidth;
+    float startRightPanelWidth;
     float startPreviewHeight;
-    float startCollectionHeight;
+    float startPlaylistHeight;
 
     public Label videoTittleLabel;
 
@@ -177,9 +177,9 @@ public class InitUIToolkit : MonoBehaviour
 
         ApplicationData.StringInfo = statusbarBtn;
 
-        leftPanel = root.Q<VisualElement>("RightPanel");
+        rightPanel = root.Q<VisualElement>("RightPanel");
         preview = root.Q<VisualElement>("Preview");
-        collectionPanel = root.Q<VisualElement>("PlaylistPanel");
+        playlistPanel = root.Q<VisualElement>("PlaylistPanel");
 
         resizerBtwPanels = root.Q<VisualElement>("ResizerBtwPanels");
         resizerBtwPreview = root.Q<VisualElement>("ResizerBtwPreview");
@@ -667,7 +667,7 @@ public class InitUIToolkit : MonoBehaviour
         isResizingPanels = true;
 
         startMousePosition = evt.mousePosition;
-        startLeftPanelWidth = leftPanel.resolvedStyle.width;
+        startRightPanelWidth = rightPanel.resolvedStyle.width;
 
         resizerBtwPanels.CaptureMouse();
         evt.StopPropagation();
@@ -678,11 +678,11 @@ public class InitUIToolkit : MonoBehaviour
         if (!isResizingPanels) return;
 
         float deltaX = evt.mousePosition.x - startMousePosition.x;
-        float newLeftWidth = startLeftPanelWidth - deltaX;
-        float containerWidth = leftPanel.parent.resolvedStyle.width;
-        float newLeftWidthPercentage = (newLeftWidth / containerWidth) * 100f;
-        newLeftWidthPercentage = Mathf.Max(newLeftWidthPercentage, 10);
-        leftPanel.style.width = Length.Percent(newLeftWidthPercentage);
+        float newRightWidth = startRightPanelWidth - deltaX;
+        float containerWidth = rightPanel.parent.resolvedStyle.width;
+        float newRightWidthPercentage = (newRightWidth / containerWidth) * 100f;
+        newRightWidthPercentage = Mathf.Max(newRightWidthPercentage, 10);
+        rightPanel.style.width = Length.Percent(newRightWidthPercentage);
 
         evt.StopPropagation();
     }
@@ -721,7 +721,7 @@ public class InitUIToolkit : MonoBehaviour
         isResizingLists = true;
 
         startMousePosition = evt.mousePosition;
-        startCollectionHeight = collectionPanel.resolvedStyle.height;
+        startPlaylistHeight = playlistPanel.resolvedStyle.height;
 
         resizerBtwLists.CaptureMouse();
         evt.StopPropagation();
@@ -732,11 +732,11 @@ public class InitUIToolkit : MonoBehaviour
         if (!isResizingLists) return;
 
         float deltaY = evt.mousePosition.y - startMousePosition.y;
-        float newCollectionHeight = startCollectionHeight - deltaY;
-        float containerHeight = collectionPanel.parent.resolvedStyle.height;
-        float newCollectionHeightPercentage = (newCollectionHeight / containerHeight) * 100f;
-        newCollectionHeightPercentage = Mathf.Max(newCollectionHeightPercentage, 10);
-        collectionPanel.style.height = Length.Percent(newCollectionHeightPercentage);
+        float newPlaylistHeight = startPlaylistHeight - deltaY;
+        float containerHeight = playlistPanel.parent.resolvedStyle.height;
+        float newPlaylistHeightPercentage = (newPlaylistHeight / containerHeight) * 100f;
+        newPlaylistHeightPercentage = Mathf.Max(newPlaylistHeightPercentage, 10);
+        playlistPanel.style.height = Length.Percent(newPlaylistHeightPercentage);
 
         evt.StopPropagation();
     }
