@@ -73,8 +73,7 @@ public class FileServer : MonoBehaviour
             listener.Prefixes.Add($"http://localhost:{port + attempts}/");
             listener.Prefixes.Add($"http://127.0.0.1:{port + attempts}/");
             listener.Prefixes.Add($"http://{IPManager.GetIP(ADDRESSFAM.IPv4)}:{port + attempts}/");
-            Texture2D CodeQR = QRTextureGenerator.GenerateQRCodeTexture($"http://{IPManager.GetIP(ADDRESSFAM.IPv4)}:{port + attempts}/", 10);
-            rawImageQR.texture = CodeQR;
+            rawImageQR.texture = QRTextureGenerator.GenerateQRCodeTexture($"http://{IPManager.GetIP(ADDRESSFAM.IPv4)}:{port + attempts}/", 10);
             textUtl.text = $"http://{IPManager.GetIP(ADDRESSFAM.IPv4)}:{port + attempts}/";
 
             try
@@ -449,10 +448,7 @@ public class FileServer : MonoBehaviour
             List<TrackData> playlistData = new List<TrackData>();
             foreach (var item in collectionController._allTracksPlaylist)
             {
-                string name = item.name;
-                string path = item.path;
-
-                playlistData.Add(new TrackData { name = name, path = path });
+                playlistData.Add(new TrackData { name = item.name, path = item.path });
             }
 
             var responseData = new PlaylistResponse
@@ -840,8 +836,8 @@ public class FileServer : MonoBehaviour
                     // Код, требующий доступа к объектам Unity, выполняется в главном потоке
                     if(collectionName == "Tracks")
                     {
-                        ApplicationData.collectionController.LoadLocalCollection()
-;                    }
+                        ApplicationData.collectionController.LoadLocalCollection();
+                    }
                     else if (collectionName == "Favourites")
                     {
                         ApplicationData.collectionController.LoadFavouriteCollection();
@@ -867,7 +863,7 @@ public class FileServer : MonoBehaviour
     {
         try
         {
-            var collections = new List<string>(ApplicationData.globalKaraokeLists.Select(c => c.playlistInfo.Name)).Prepend("Tracks").Prepend("Favourites").ToList();
+            var collections = ApplicationData.globalKaraokeLists.Select(c => c.playlistInfo.Name).Prepend("Tracks").Prepend("Favourites").ToList();
             var responseData = new CollectionListResponse
             {
                 success = true,
@@ -1030,10 +1026,8 @@ public class FileServer : MonoBehaviour
     private void ProcessChannelVolume(HttpListenerRequest request, HttpListenerResponse response)
     {
         var data = ReadPostData<ChannelVolumeCommand>(request);
-        int channel = data.channel;
-        int value = data.value;
 
-        SetChannelVolume(channel, value);
+        SetChannelVolume(data.channel, data.value);
         SendOk(response);
     }
 
@@ -1108,9 +1102,9 @@ public class FileServer : MonoBehaviour
         {
             audioBgMode = ApplicationData.audioSourceBackground.GetAudioPhoneModePlaying(),
             audioBgVolume = (int)(ApplicationData.audioSourceBackground.GetVolume()*100),
-            audioBgMute = InitUIToolkit.Instance.audiophoneMuteBtn.ClassListContains("active") ? true : false,
+            audioBgMute = InitUIToolkit.Instance.audiophoneMuteBtn.ClassListContains("active"),
             videoBgMode = ApplicationData.videoPlayerBackground.GetVideoPhoneModePlaying(),
-            videoBgMute = InitUIToolkit.Instance.videophoneMuteBtn.ClassListContains("active") ? true : false,
+            videoBgMute = InitUIToolkit.Instance.videophoneMuteBtn.ClassListContains("active"),
             masterVolume = (int)(InitUIToolkit.Instance.MainVolume.value*100),
             playlistEnabled = ApplicationData.playPlaylist
         };

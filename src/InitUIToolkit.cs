@@ -450,13 +450,10 @@ public class InitUIToolkit : MonoBehaviour
 
     public void UpdateViewFromExternalCollections()
     {
-        Button btn1 = collectionCollectionBtn;
-        Button btn2 = collectionFavouriteBtn;
-        Button btn3 = collectionPlusBtn;
         buttonsCollections.Clear();
 
-        buttonsCollections.Add(btn1);
-        buttonsCollections.Add(btn2);
+        buttonsCollections.Add(collectionCollectionBtn);
+        buttonsCollections.Add(collectionFavouriteBtn);
 
         foreach (Playlist extKaraokeList in ApplicationData.globalKaraokeLists)
         {
@@ -504,7 +501,7 @@ public class InitUIToolkit : MonoBehaviour
                 TabLabel.text = extKaraokeList.playlistInfo.Name;
             };
 
-            newButton.RegisterCallback<MouseDownEvent>(async evt =>
+            newButton.RegisterCallback<MouseDownEvent>(evt =>
             {
                 if (evt.button == 1)
                 {
@@ -517,7 +514,7 @@ public class InitUIToolkit : MonoBehaviour
             root.Add(tooltip);
         }
 
-        buttonsCollections.Add(btn3);
+        buttonsCollections.Add(collectionPlusBtn);
         ApplicationData.collectionController.InitializeListViewCollection();
     }
 
@@ -604,7 +601,7 @@ public class InitUIToolkit : MonoBehaviour
         else
         {
             allClickableButtons[3].gameObject.SetActive(false);
-        };
+        }
         return menu;
     }
 
